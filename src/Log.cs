@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO.Compression;
 using Ionic.Zip;
+using ZipFile = Ionic.Zip.ZipFile;
 using SybeVan.ImageManager.Interface;
 
 namespace SybeVan.ImageManager.Common

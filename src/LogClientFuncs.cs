@@ -153,5 +153,17 @@ namespace SybeVan.ImageManager.Common
 		{
 			CheckException<Exception>(l, action, msg);
 		}
+
+		public static void CheckException<TException>(this ILogClient l, Action action, string msg) where TException : Exception
+		{
+			try
+			{
+				action();
+			}
+			catch (TException e)
+			{
+				l.LogException(e, msg);
+			}
+		}
 	}
 }
