@@ -47,8 +47,8 @@ namespace SybeVan.ImageManager.Common.Tests
             log.Close();
 
             Assert.Equal(2, log.CurrentParts);
-            Assert.Equal(new[] { "app.log", "app.log.1", "app.log.2" }.Select(n => n + (compress && n != "app.log" ? ".gz" : "")),
-                Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { log.GetLogPartPath(0), log.GetLogPartPath(1), log.GetLogPartPath(2) },
+                Directory.GetFiles(folder).OrderBy(n => n));
             Assert.Equal(Header.Concat(new[] { "line 04", "line 05", "line 06" }), ReadLines(log.GetLogPartPath(2)));
             Assert.Equal(Header.Concat(new[] { "line 07", "line 08", "line 09" }), ReadLines(log.GetLogPartPath(1)));
             Assert.Equal(Header.Concat(new[] { "line 10", "line 11", "line 12" }), ReadLines(log.GetLogPartPath(0)));

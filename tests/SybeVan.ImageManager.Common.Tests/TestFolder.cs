@@ -18,12 +18,11 @@ namespace SybeVan.ImageManager.Common.Tests
         protected readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         protected Log log;
 
-        protected Log OpenLog(int partSize = 0, int parts = 10, bool compress = false)
+        protected void OpenLog(int partSize = 0, int parts = 10, bool compress = false)
         {
             Log.Initialize(new LoggingConfiguration { PartSize = partSize, Parts = parts, Compress = compress }, folder);
             log = new Log();
             log.Open("app.log");
-            return log;
         }
 
         protected string PathOf(string name)
@@ -36,7 +35,7 @@ namespace SybeVan.ImageManager.Common.Tests
         /// </summary>
         protected static string[] ReadLines(string path)
         {
-            Stream stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            Stream stream = File.OpenRead(path);
             if (path.EndsWith(".gz"))
             {
                 stream = new GZipStream(stream, CompressionMode.Decompress);
