@@ -43,7 +43,15 @@ namespace SybeVan.ImageManager.Common
                 fs = File.Create(filePath, bufSize);
                 // Preallocates the file to fileSize bytes while still under the lock, so other
                 // locked callers never see it at a smaller length.
-                fs.SetLength(fileSize);
+                try
+                {
+                    fs.SetLength(fileSize);
+                }
+                catch
+                {
+                    fs.Dispose();
+                    throw;
+                }
             }
             return fs;
         }

@@ -242,7 +242,13 @@ namespace SybeVan.ImageManager.Common
             }
             public void Flush(Log log)
             {
-                // Resets the position for the next pass; old contents are kept for comparison.
+                // A shorter pass differs from the last one: its stale trailing lines are dropped.
+                if (currentLoc < Contents.Count)
+                {
+                    Contents.RemoveRange(currentLoc, Contents.Count - currentLoc);
+                    Changed = true;
+                }
+                // Resets the position for the next pass; the contents are kept for comparison.
                 currentLoc = 0;
                 if (Changed)
                 {
@@ -373,17 +379,27 @@ namespace SybeVan.ImageManager.Common
         private void GenerateNewLogFile()
         {
             Close();
-            if (Configuration.Compress)
+            // When compressing or moving fails, the live log is reopened as it is and the failure
+            // goes on to the caller.
+            bool append = true;
+            try
             {
-                // Writes the live log to "<name>.1.gz". The plain file is then truncated by Open
-                // with append set to false.
-                Compress(logInfo);
+                if (Configuration.Compress)
+                {
+                    // Writes the live log to "<name>.1.gz". The plain file is then truncated by
+                    // Open with append set to false.
+                    Compress(logInfo);
+                }
+                else
+                {
+                    FileOperations.MoveFile(GetLogPartPath(0), GetLogPartPath(1));
+                }
+                append = false;
             }
-            else
+            finally
             {
-                FileOperations.MoveFile(GetLogPartPath(0), GetLogPartPath(1));
+                Open(logInfo.Name, append);
             }
-            Open(logInfo.Name, false);
         }
 
         public static void Compress(FileInfo fileInfo)
@@ -395,7 +411,15 @@ namespace SybeVan.ImageManager.Common
             lock (FileOperations.FileLock)
             {
                 sourceFile = fileInfo.OpenRead();
-                destFile = System.IO.File.Create(fileInfo.FullName + ".1" + ".gz");
+                try
+                {
+                    destFile = System.IO.File.Create(fileInfo.FullName + ".1" + ".gz");
+                }
+                catch
+                {
+                    sourceFile.Dispose();
+                    throw;
+                }
             }
             using (sourceFile)
             using (destFile)
@@ -431,15 +455,15 @@ namespace SybeVan.ImageManager.Common
             using (ZipFile zip = new ZipFile())
             {
 
-                // Listing the parts under the writer lock keeps a rollover from renaming them in
-                // the middle of the listing.
+                // Listing and saving the parts under the writer lock keeps a rollover from renaming
+                // them before they are read.
                 lock (writeLock)
                 {
                     zip.AddFiles(GetLogParts(), string.Empty);
-                }
-                lock (FileOperations.FileLock)
-                {
-                    zip.Save(packagePath);
+                    lock (FileOperations.FileLock)
+                    {
+                        zip.Save(packagePath);
+                    }
                 }
             }
         }

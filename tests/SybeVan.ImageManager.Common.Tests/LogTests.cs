@@ -59,19 +59,23 @@ namespace SybeVan.ImageManager.Common.Tests
         {
             OpenLog();
             int n = -1;
-            foreach (string second in new[] { "second", "second", "changed" })
+            // The last pass is shorter than the earlier ones, so it differs from them.
+            foreach (string[] pass in new[] { new[] { "first", "second" }, new[] { "first", "second" },
+                new[] { "first", "changed" }, new[] { "first" } })
             {
                 using (log.StartDuplicateContext(ref n))
                 {
-                    log.Write("first", false);
-                    log.Write(second, false);
+                    foreach (string line in pass)
+                    {
+                        log.Write(line, false);
+                    }
                 }
                 Assert.Equal(0, n);
             }
             log.Write("after", false);
             log.Close();
 
-            Assert.Equal(Header.Concat(new[] { "first", "second", "first", "changed", "after" }),
+            Assert.Equal(Header.Concat(new[] { "first", "second", "first", "changed", "first", "after" }),
                 ReadLines(PathOf("app.log")));
         }
 
@@ -138,15 +142,22 @@ namespace SybeVan.ImageManager.Common.Tests
             Directory.CreateDirectory(PathOf("app.log.1.gz"));
             log.Write(new string('x', 50), false);
             Assert.Empty(reports);
+            log.Close();
 
             var owner = new ThreadObject();
             log = new Log(owner);
+            log.Open("app.log");
             for (int i = 0; i < 3; i++)
             {
-                log.Open("app.log");
                 log.Write(new string('x', 50), false);
             }
             Assert.Equal(new[] { owner, owner }, reports);
+
+            // The log stays open through the failed rollovers and rolls over once it can.
+            Directory.Delete(PathOf("app.log.1.gz"));
+            log.Write("after", false);
+            log.Close();
+            Assert.Equal(Header.Append("after"), ReadLines(PathOf("app.log")));
         }
     }
 }
