@@ -30,8 +30,8 @@ namespace SybeVan.ImageManager.Common
 	{
 		static void WriteDetail(this ILog log, string str, bool includeTime, LoggingLevel detail)
 		{
-			// Writes only when the level is above Normal; the flag bits are masked out first.
-			if ((detail & LoggingLevel.OnlyLoggingLevelsMask) > LoggingLevel.Normal && log != null)
+			// Writes only when the level is above Normal, flag bits aside, as WriteDetail(fmt) does.
+			if (ShouldBeLogged(detail, LoggingLevel.Verbose) && log != null)
 			{
 				log.Write(str, includeTime);
 			}
@@ -124,7 +124,7 @@ namespace SybeVan.ImageManager.Common
 			string sPrefix = string.IsNullOrEmpty(prefix) ? "Exception" : prefix;
 			// Above Normal, flag bits aside, the full exception text is logged, including the stack
 			// trace; otherwise only the message.
-			loggee.Log.Write(true, "{0}: {1}", sPrefix, (loggee.LoggingLevel & LoggingLevel.OnlyLoggingLevelsMask) > LoggingLevel.Normal ? e.ToString() : e.Message);
+			loggee.Log.Write(true, "{0}: {1}", sPrefix, ShouldBeLogged(loggee.LoggingLevel, LoggingLevel.Verbose) ? e.ToString() : e.Message);
 		}
 
 		public static void LogExceptionFmt(this ILogClient loggee, Exception e, string fmt, params object[] fmtargs)
